@@ -4,6 +4,14 @@ using System.Text.Json;
 
 namespace CaldaRel
 {
+    /// <summary>Licence edition; Invalid comes first so that an unset tier is not valid.</summary>
+    public enum LicenseTier
+    {
+        Invalid,
+        Standard,
+        Enterprise
+    }
+
     /// <summary>Result of validating a license.</summary>
     public sealed class LicenseValidationResult
     {
@@ -30,9 +38,8 @@ namespace CaldaRel
         public LicenseTier ProductTier { get; set; }
 
         /// <summary>
-        /// RefundedOrRevoked and Disabled are not checked here, so a refunded or disabled purchase
-        /// can still be fully valid.
+        /// A refunded, revoked or disabled purchase is never fully valid.
         /// </summary>
-        public bool IsFullyValid => ApiSuccess && PurchaseValid && PriceValid;
+        public bool IsFullyValid => ApiSuccess && PurchaseValid && PriceValid && !RefundedOrRevoked && !Disabled;
     }
 }

@@ -10,6 +10,13 @@ using App.Text;
 
 namespace ZalreLor
 {
+    public enum CatLinkStatus
+    {
+        Online,
+        PortUnavailable,
+        Disconnected
+    }
+
     /// <summary>
     /// Final CAT authority for radio state changes.
     /// It applies rig protocol detection, then sends a frequency command followed by the matching mode command.

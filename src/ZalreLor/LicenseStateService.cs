@@ -1,10 +1,13 @@
 using System;
+using System.IO;
+using System.Threading.Tasks;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Net.Http;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.WinForms;
 using App.Text;
+using CaldaRel;
 
 namespace ZalreLor {
 public class LicenseDecision {
@@ -96,5 +99,49 @@ public sealed class LeasePayloadJsonConverter : JsonConverter<LeasePayload> {
         }
 
         writer.WriteEndObject();
+    }
+}
+
+/// <summary>
+/// The licence gate: a lease is saved only after the hosted seat check accepts the key, and the
+/// program runs only while such a lease is on this computer.
+/// </summary>
+public static class LicenseGate {
+    public static async Task<bool> FinalizeActivationAsync(string licenseKey, LicenseTier tier, IWin32Window owner) {
+        string permalink = tier == LicenseTier.Enterprise ? LicenseValidator.EnterprisePermalink : LicenseValidator.StandardPermalink;
+        var seat = await LicenseValidator.Shared.VerifyProductSeatAsync(licenseKey, permalink, incrementUses: true);
+        if (!seat.IsValid) {
+            return false;
+        }
+
+        var lease = new LeasePayload {
+            LicenseKey = (licenseKey ?? string.Empty).Trim(),
+            Tier = tier.ToString(),
+            LastVerifiedUtc = DateTime.UtcNow
+        };
+        string path = GetLeaseFilePath();
+        Directory.CreateDirectory(Path.GetDirectoryName(path));
+        File.WriteAllText(path, StationJson.Serialize(lease));
+        return true;
+    }
+
+    public static LicenseDecision Evaluate() {
+        try {
+            string path = GetLeaseFilePath();
+            LeasePayload lease = File.Exists(path) ? StationJson.Deserialize<LeasePayload>(File.ReadAllText(path)) : null;
+            if (lease != null && !string.IsNullOrWhiteSpace(lease.LicenseKey)) {
+                return new LicenseDecision { Allowed = true };
+            }
+        }
+        catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is JsonException) {
+            // An unreadable lease counts as none.
+        }
+
+        return new LicenseDecision { Allowed = false, Message = "No licence is activated on this computer." };
+    }
+
+    private static string GetLeaseFilePath() {
+        return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZalreLor",
+            EditionLicenseCache.GetCacheFileName());
     }
 } }

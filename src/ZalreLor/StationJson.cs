@@ -418,6 +418,64 @@ namespace ZalreLor
         public double TargetLon { get; set; }
     }
 
+    /// <summary>Archive log row, read and written by ArchiveQsoRecordJsonConverter under its own keys.</summary>
+    [JsonConverter(typeof(ArchiveQsoRecordJsonConverter))]
+    public class ArchiveQsoRecord
+    {
+        public string Date { get; set; } = string.Empty;
+
+        public string Time { get; set; } = string.Empty;
+
+        public string Callsign { get; set; } = string.Empty;
+
+        public string Band { get; set; } = string.Empty;
+
+        public string Freq { get; set; } = string.Empty;
+
+        public string Mode { get; set; } = string.Empty;
+
+        public string RST { get; set; } = string.Empty;
+
+        public string Name { get; set; } = string.Empty;
+
+        public string Grid { get; set; } = string.Empty;
+
+        public string Country { get; set; } = string.Empty;
+
+        public string Bearing { get; set; } = string.Empty;
+
+        public string Address { get; set; } = string.Empty;
+
+        public string City { get; set; } = string.Empty;
+
+        public string State { get; set; } = string.Empty;
+
+        public string Email { get; set; } = string.Empty;
+
+        public string Sent { get; set; } = string.Empty;
+
+        public string Rcvd { get; set; } = string.Empty;
+
+        public string LatLon { get; set; } = string.Empty;
+
+        public string Notes { get; set; } = string.Empty;
+
+        public string QSL { get; set; } = string.Empty;
+
+        public string QRZ { get; set; } = string.Empty;
+
+        public string Eqsl { get; set; } = string.Empty;
+
+        public string Lotw { get; set; } = string.Empty;
+
+        public string Antenna { get; set; } = string.Empty;
+    }
+
+    /// <summary>Named by ZalreLorJsonContext; nothing reads a member of it.</summary>
+    public class VaultArchiveDisplayRecord
+    {
+    }
+
     /// <summary>JSON converter for archive log rows.</summary>
     public sealed class ArchiveQsoRecordJsonConverter : JsonConverter<ArchiveQsoRecord>
     {
@@ -463,14 +521,14 @@ namespace ZalreLor
                 // same file later gives different values.
                 if (string.IsNullOrWhiteSpace(rec.Date))
                 {
-                    // No culture is passed to ToString here; a non-Gregorian current calendar
-                    // could change the digits.
-                    rec.Date = DateTime.UtcNow.ToString("yyyyMMdd");
+                    // The invariant culture keeps the Gregorian digits whatever the current
+                    // calendar is.
+                    rec.Date = DateTime.UtcNow.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
                 }
 
                 if (string.IsNullOrWhiteSpace(rec.Time))
                 {
-                    rec.Time = DateTime.UtcNow.ToString("HHmmss");
+                    rec.Time = DateTime.UtcNow.ToString("HHmmss", CultureInfo.InvariantCulture);
                 }
 
                 return rec;

@@ -1,0 +1,192 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using App.Text;
+using ZalreLor.Properties;
+using Xunit;
+
+namespace ZalreLor.Tests
+{
+    public class MapConsoleTests
+    {
+        [Fact]
+        public void TheStationGridSetsTheHome()
+        {
+            using (var console = new ZalreLorTopographicalVectorConsole())
+            {
+                console.SetStationProfile(" k1abc ", "fn42", "Multiplexed Bin Yagi");
+
+                Assert.Equal("K1ABC", console.OperatorProfile.CallSign);
+                Assert.Equal("FN42", console.OperatorProfile.GridSquare);
+                Assert.Equal("Multiplexed Bin Yagi", console.OperatorProfile.AntennaProfile);
+                Assert.Equal(42.5, console.OperatorProfile.Latitude, 6);
+                Assert.Equal(-71.0, console.OperatorProfile.Longitude, 6);
+                Assert.True(console.OperatorProfile.IsConfigured);
+            }
+        }
+
+        [Fact]
+        public void APlottedGridGetsBearingsAndDistanceFromHome()
+        {
+            using (var console = new ZalreLorTopographicalVectorConsole())
+            {
+                console.SetStationProfile("K1ABC", "FN42");
+
+                console.SelectAndPlotTargetByGrid("W6XYZ", "CM87");
+
+                TacticalVectorEntry target = console.ActiveTarget;
+                Assert.True(console.HasActiveTarget);
+                Assert.Equal("W6XYZ", target.CallSign);
+                Assert.InRange(target.ShortPathDeg, 280, 295);
+                Assert.Equal((target.ShortPathDeg + 180) % 360, target.LongPathDeg, 6);
+                Assert.InRange(target.DistanceKm, 4200, 4400);
+                Assert.Equal(target.DistanceKm * 0.621371, target.DistanceMi, 6);
+            }
+        }
+
+        [Fact]
+        public void AnInvalidGridPlotsNothing()
+        {
+            using (var console = new ZalreLorTopographicalVectorConsole())
+            {
+                console.SetStationProfile("K1ABC", "FN42");
+
+                console.SelectAndPlotTargetByGrid("W6XYZ", "ZZ99");
+
+                Assert.False(console.HasActiveTarget);
+                Assert.Null(console.ActiveTarget);
+            }
+        }
+
+        [Fact]
+        public void TheRecalculateButtonSetsTheBeamwidthOfThePickedAntenna()
+        {
+            var console = new ZalreLorTopographicalVectorConsole();
+            using (Ui.Show(console))
+            {
+                ComboBox antenna = Ui.All(console).OfType<ComboBox>().Single();
+                Button recalculate = Ui.Find<Button>(console, "RECALCULATE PREDICTION VECTORS");
+
+                antenna.SelectedIndex = 2;
+                recalculate.PerformClick();
+                Assert.Equal("Omni-Directional (V-Dipole)", console.OperatorProfile.AntennaProfile);
+                Assert.Equal(360, console.OperatorProfile.BeamwidthDegrees);
+
+                antenna.SelectedIndex = 3;
+                recalculate.PerformClick();
+                Assert.Equal(45, console.OperatorProfile.BeamwidthDegrees);
+            }
+        }
+
+        [Fact]
+        public void TheSwitcherStitchesANewOverviewFromTheServedTiles()
+        {
+            using (var tiles = new TileServer())
+            {
+                var console = new ZalreLorTopographicalVectorConsole();
+                using (Ui.Show(console))
+                {
+                    Ui.Find<Button>(console, "TOPO").PerformClick();
+
+                    Assert.Equal(16, tiles.Requests.Count(p => p.StartsWith("/topo/tile/2/", StringComparison.Ordinal)));
+                    string overview = Directory.GetFiles(TestEnvironment.Root, "USGS_DYNAMIC_TOPO_CONUS_OVERVIEW.png", SearchOption.AllDirectories).Single();
+                    using (var stitched = new Bitmap(overview))
+                    {
+                        Assert.Equal(new Size(1024, 1024), stitched.Size);
+                        Assert.Equal(TileServer.ColourOf(true, 2).ToArgb(), stitched.GetPixel(640, 384).ToArgb());
+                    }
+                }
+            }
+        }
+
+        [Fact]
+        public void TheRegionalTilesAreDrawnOnceFetched()
+        {
+            using (var tiles = new TileServer())
+            {
+                var console = new ZalreLorTopographicalVectorConsole();
+                using (Ui.Show(console))
+                {
+                    // A home recentres the view at zoom 3.2, which asks for regional tiles once the
+                    // view settles.
+                    console.SetStationProfile("K1ABC", "FN42");
+
+                    Assert.True(Ui.PumpUntil(() => RegionalShare(console) > 0.5, 15000));
+                    Assert.Contains(tiles.Requests, p => p.StartsWith("/imagery/tile/5/", StringComparison.Ordinal));
+                }
+            }
+        }
+
+        /// <summary>The share of the map's pixels that carry the regional tiles' green.</summary>
+        private static double RegionalShare(Control console)
+        {
+            using (var shot = new Bitmap(console.Width, console.Height))
+            {
+                console.DrawToBitmap(shot, new Rectangle(Point.Empty, console.Size));
+                int green = 0, all = 0;
+                for (int x = 300; x < console.Width - 40; x += 16)
+                {
+                    for (int y = 60; y < console.Height - 80; y += 16)
+                    {
+                        Color c = shot.GetPixel(x, y);
+                        all++;
+                        if (c.G > 100 && c.G > c.R) green++;
+                    }
+                }
+                return green / (double)all;
+            }
+        }
+    }
+
+    public class MainWindowTests
+    {
+        [Fact]
+        public void TheWindowHandsTheSavedStationToItsMapAndSavesItBack()
+        {
+            Settings.Default.StationCall = "K1ABC";
+            Settings.Default.StationGrid = "FN42";
+            Settings.Default.AntennaProfile = "Bi-Directional Rotator Loop";
+
+            using (var form = new Form1())
+            {
+                ZalreLorTopographicalVectorConsole console = form.Controls.OfType<ZalreLorTopographicalVectorConsole>().Single();
+                Assert.Equal("K1ABC", console.OperatorProfile.CallSign);
+                Assert.Equal("FN42", console.OperatorProfile.GridSquare);
+                Assert.Equal("Bi-Directional Rotator Loop", console.OperatorProfile.AntennaProfile);
+                Assert.True(console.OperatorProfile.HasValidHomeCoordinates);
+
+                console.OnSaveOperatorProfileToSettings("W1AW", "FN31", "Multiplexed Bin Yagi");
+            }
+
+            Settings.Default.Reload();
+            Assert.Equal("W1AW", Settings.Default.StationCall);
+            Assert.Equal("FN31", Settings.Default.StationGrid);
+            Assert.Equal("Multiplexed Bin Yagi", Settings.Default.AntennaProfile);
+        }
+
+        [Fact]
+        public void WithoutALeaseTheActivationDialogOpensAndCancelClosesTheWindow()
+        {
+            ActivationForm seen = null;
+            var form = new Form1();
+            using (var watcher = new Timer { Interval = 100 })
+            {
+                watcher.Tick += (s, e) =>
+                {
+                    seen = Application.OpenForms.OfType<ActivationForm>().FirstOrDefault();
+                    if (seen == null) return;
+                    watcher.Stop();
+                    Ui.Find<Button>(seen, StringTable.StringAt74()).PerformClick();
+                };
+                watcher.Start();
+
+                form.Show();
+
+                Assert.True(Ui.PumpUntil(() => form.IsDisposed, 10000));
+            }
+            Assert.NotNull(seen);
+        }
+    }
+}
