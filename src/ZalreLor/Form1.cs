@@ -114,12 +114,12 @@ namespace ZalreLor
 
         private void OnUiThread(Action update)
         {
+            if (IsDisposed) return;
             Action apply = () =>
             {
                 update();
                 UpdateCatStatusLabel();
             };
-            if (IsDisposed) return;
             if (InvokeRequired) BeginInvoke(apply);
             else apply();
         }

@@ -173,6 +173,19 @@ namespace ZalreLor.Tests
         }
 
         [Fact]
+        public void LeasesRoundTripAndABlankTierReadsAsTheDefault()
+        {
+            var lease = new LeasePayload { LicenseKey = "KEY-1", Tier = "Standard", LastVerifiedUtc = new DateTime(2026, 1, 2, 3, 4, 5, DateTimeKind.Utc) };
+
+            LeasePayload back = StationJson.Deserialize<LeasePayload>(StationJson.Serialize(lease));
+            LeasePayload blankTier = StationJson.Deserialize<LeasePayload>(StationJson.Serialize(new LeasePayload { LicenseKey = "KEY-1", Tier = null }));
+
+            Assert.Equal("KEY-1", back.LicenseKey);
+            Assert.Equal("Standard", back.Tier);
+            Assert.Equal(StringTable.StringAt45(), blankTier.Tier);
+        }
+
+        [Fact]
         public void AMissingDateIsStampedInGregorianDigitsWhateverTheCulture()
         {
             CultureInfo previous = Thread.CurrentThread.CurrentCulture;
