@@ -2,6 +2,8 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Windows.Forms;
 using App.Text;
 using ZalreLor.Properties;
@@ -88,9 +90,10 @@ namespace ZalreLor.Tests
                 var console = new ZalreLorTopographicalVectorConsole();
                 using (Ui.Show(console))
                 {
+                    int before = tiles.Requests.Count(p => p.StartsWith("/topo/tile/2/", StringComparison.Ordinal));
                     Ui.Find<Button>(console, "TOPO").PerformClick();
 
-                    Assert.Equal(16, tiles.Requests.Count(p => p.StartsWith("/topo/tile/2/", StringComparison.Ordinal)));
+                    Assert.Equal(before + 16, tiles.Requests.Count(p => p.StartsWith("/topo/tile/2/", StringComparison.Ordinal)));
                     string overview = Directory.GetFiles(TestEnvironment.Root, "USGS_DYNAMIC_TOPO_CONUS_OVERVIEW.png", SearchOption.AllDirectories).Single();
                     using (var stitched = new Bitmap(overview))
                     {
@@ -113,29 +116,56 @@ namespace ZalreLor.Tests
                     // view settles.
                     console.SetStationProfile("K1ABC", "FN42");
 
-                    Assert.True(Ui.PumpUntil(() => RegionalShare(console) > 0.5, 15000));
+                    Assert.True(Ui.PumpUntil(() => Share(console, c => c.G > 100 && c.G > c.R) > 0.5, 15000));
                     Assert.Contains(tiles.Requests, p => p.StartsWith("/imagery/tile/5/", StringComparison.Ordinal));
                 }
             }
         }
 
-        /// <summary>The share of the map's pixels that carry the regional tiles' green.</summary>
-        private static double RegionalShare(Control console)
+        [Fact]
+        public void WithoutTilesTheReliefIsDrawnAndNoOverviewIsCached()
+        {
+            foreach (string cached in Directory.GetFiles(TestEnvironment.Root, "*_CONUS_OVERVIEW.png", SearchOption.AllDirectories))
+                File.Delete(cached);
+            string previousImagery = Settings.Default.UsgsImageryTileFmt, previousTopo = Settings.Default.UsgsTopoTileFmt;
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            string nothing = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/{0}/{1}/{2}";
+            probe.Stop();
+            Settings.Default.UsgsImageryTileFmt = Settings.Default.UsgsTopoTileFmt = nothing;
+            try
+            {
+                var console = new ZalreLorTopographicalVectorConsole();
+                using (Ui.Show(console))
+                {
+                    Assert.True(Share(console, c => c.ToArgb() != Color.FromArgb(12, 22, 38).ToArgb()) > 0.9);
+                    Assert.Empty(Directory.GetFiles(TestEnvironment.Root, "*_CONUS_OVERVIEW.png", SearchOption.AllDirectories));
+                }
+            }
+            finally
+            {
+                Settings.Default.UsgsImageryTileFmt = previousImagery;
+                Settings.Default.UsgsTopoTileFmt = previousTopo;
+            }
+        }
+
+        /// <summary>The share of the map's pixels that the given test counts.</summary>
+        private static double Share(Control console, Func<Color, bool> counts)
         {
             using (var shot = new Bitmap(console.Width, console.Height))
             {
                 console.DrawToBitmap(shot, new Rectangle(Point.Empty, console.Size));
-                int green = 0, all = 0;
+                int counted = 0, all = 0;
                 for (int x = 300; x < console.Width - 40; x += 16)
                 {
                     for (int y = 60; y < console.Height - 80; y += 16)
                     {
                         Color c = shot.GetPixel(x, y);
                         all++;
-                        if (c.G > 100 && c.G > c.R) green++;
+                        if (counts(c)) counted++;
                     }
                 }
-                return green / (double)all;
+                return counted / (double)all;
             }
         }
     }
