@@ -2,8 +2,6 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Windows.Forms;
 using App.Text;
 using ZalreLor.Properties;
@@ -128,10 +126,7 @@ namespace ZalreLor.Tests
             foreach (string cached in Directory.GetFiles(TestEnvironment.Root, "*_CONUS_OVERVIEW.png", SearchOption.AllDirectories))
                 File.Delete(cached);
             string previousImagery = Settings.Default.UsgsImageryTileFmt, previousTopo = Settings.Default.UsgsTopoTileFmt;
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            string nothing = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/{0}/{1}/{2}";
-            probe.Stop();
+            string nothing = TileServer.FreePrefix() + "{0}/{1}/{2}";
             Settings.Default.UsgsImageryTileFmt = Settings.Default.UsgsTopoTileFmt = nothing;
             try
             {

@@ -66,16 +66,22 @@ namespace ZalreLor.Tests
 
         public TileServer()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            string prefix = "http://127.0.0.1:" + port + "/";
+            string prefix = FreePrefix();
             listener.Prefixes.Add(prefix);
             listener.Start();
             Settings.Default.UsgsImageryTileFmt = prefix + "imagery/tile/{0}/{1}/{2}";
             Settings.Default.UsgsTopoTileFmt = prefix + "topo/tile/{0}/{1}/{2}";
             Task.Run(Serve);
+        }
+
+        /// <summary>An address on 127.0.0.1 at a port that nothing listens on now.</summary>
+        public static string FreePrefix()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return "http://127.0.0.1:" + port + "/";
         }
 
         public static Color ColourOf(bool topo, int z) => Color.FromArgb(topo ? 200 : 0, z > 2 ? 200 : 0, topo ? 0 : 200);
