@@ -14,7 +14,8 @@ namespace ZalreLor
     {
         Online,
         PortUnavailable,
-        Disconnected
+        Disconnected,
+        LinkLost
     }
 
     /// <summary>
@@ -295,7 +296,8 @@ namespace ZalreLor
         {
             // The hold flag and timestamp stop the poll timer and incoming frequency reports from
             // reverting the display while the new frequency takes effect. The hold is 750 ms for a
-            // frequency alone and 1200 ms when a mode follows.
+            // frequency alone and 1200 ms when a mode follows; the timestamp ends early once the
+            // read-back is requested, so the radio's reply to it is taken.
             spotClickHolding = true;
             int clickHoldMs = string.IsNullOrWhiteSpace(mode) ? 750 : 1200;
             spotClickHoldUntilUtc = DateTime.UtcNow.AddMilliseconds(clickHoldMs);
@@ -328,6 +330,7 @@ namespace ZalreLor
                                     WriteBinaryUnsafe(IcomModeFrame(addr, code.Value));
                             }
                             Thread.Sleep(50);
+                            spotClickHoldUntilUtc = DateTime.UtcNow;
                             RequestIcomFrequencyUnsafe(addr);
                         }
                     }
@@ -356,6 +359,7 @@ namespace ZalreLor
                                 Write(modeCommand);
                             }
                             Thread.Sleep(50);
+                            spotClickHoldUntilUtc = DateTime.UtcNow;
                             Write(StringTable.StringAt76());
                         }
                     }
@@ -367,7 +371,7 @@ namespace ZalreLor
             }
 
             // A one-shot UI timer clears spotClickHolding and disposes itself after the hold.
-            // spotClickHoldUntilUtc expires by time on its own.
+            // spotClickHoldUntilUtc expires by time or at the read-back request.
             System.Windows.Forms.Timer holdTimer = new System.Windows.Forms.Timer { Interval = clickHoldMs };
             holdTimer.Tick += delegate
             {
@@ -845,9 +849,11 @@ namespace ZalreLor
                     if (Interlocked.Exchange(ref linkLostReported, 0) == 1)
                         EmitLinkRestored();
                 }
-                else
+                else if (Interlocked.Increment(ref idlePollTicks) >= 20 && Interlocked.Exchange(ref linkLostReported, 1) == 0)
                 {
-                    Interlocked.Increment(ref idlePollTicks);
+                    // 20 silent polling ticks (5 s) report the link lost once, while the port
+                    // stays open. The next reply or data restores it.
+                    EmitLinkState(CatLinkStatus.LinkLost, serialPort.PortName, serialPort.BaudRate);
                 }
             }
             catch {}

@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using App.Text;
 using ZalreLor.Properties;
@@ -30,9 +31,11 @@ namespace ZalreLor.Tests
         [Fact]
         public void APlottedGridGetsBearingsAndDistanceFromHome()
         {
-            using (var console = new ZalreLorTopographicalVectorConsole())
+            var console = new ZalreLorTopographicalVectorConsole();
+            using (Ui.Show(console))
             {
                 console.SetStationProfile("K1ABC", "FN42");
+                HideOverlays(console);
 
                 console.SelectAndPlotTargetByGrid("W6XYZ", "CM87");
 
@@ -43,6 +46,29 @@ namespace ZalreLor.Tests
                 Assert.Equal((target.ShortPathDeg + 180) % 360, target.LongPathDeg, 6);
                 Assert.InRange(target.DistanceKm, 4200, 4400);
                 Assert.Equal(target.DistanceKm * 0.621371, target.DistanceMi, 6);
+
+                // The dashed long path leaves home on the long-path bearing: it is what a second
+                // shot without it lacks, 10° to 30° out along that bearing.
+                using (Bitmap with = Shot(console))
+                {
+                    Ui.Find<Button>(console, "LONG-PATH PLOT: ON").PerformClick();
+                    using (Bitmap without = Shot(console))
+                    {
+                        double phi1 = 42.5 * Math.PI / 180, theta = target.LongPathDeg * Math.PI / 180;
+                        for (int degrees = 10; degrees <= 30; degrees += 5)
+                        {
+                            double d = degrees * Math.PI / 180;
+                            double phi2 = Math.Asin(Math.Sin(phi1) * Math.Cos(d) + Math.Cos(phi1) * Math.Sin(d) * Math.Cos(theta));
+                            double lon = -71 + Math.Atan2(Math.Sin(theta) * Math.Sin(d) * Math.Cos(phi1), Math.Cos(d) - Math.Sin(phi1) * Math.Sin(phi2)) * 180 / Math.PI;
+                            Point p = ScreenOf(console, phi2 * 180 / Math.PI, lon);
+                            bool drawn = false;
+                            for (int x = p.X - 3; x <= p.X + 3; x++)
+                                for (int y = p.Y - 3; y <= p.Y + 3; y++)
+                                    drawn |= with.GetPixel(x, y) != without.GetPixel(x, y);
+                            Assert.True(drawn, degrees + "°");
+                        }
+                    }
+                }
             }
         }
 
@@ -88,6 +114,7 @@ namespace ZalreLor.Tests
                 var console = new ZalreLorTopographicalVectorConsole();
                 using (Ui.Show(console))
                 {
+                    HideOverlays(console);
                     int before = tiles.Requests.Count(p => p.StartsWith("/topo/tile/2/", StringComparison.Ordinal));
                     Ui.Find<Button>(console, "TOPO").PerformClick();
 
@@ -96,8 +123,10 @@ namespace ZalreLor.Tests
                     using (var stitched = new Bitmap(overview))
                     {
                         Assert.Equal(new Size(1024, 1024), stitched.Size);
-                        Assert.Equal(TileServer.ColourOf(true, 2).ToArgb(), stitched.GetPixel(640, 384).ToArgb());
+                        Assert.Equal(TileServer.ColourOf(true, 2, 1).ToArgb(), stitched.GetPixel(640, 384).ToArgb());
                     }
+                    // The whole-world map puts each latitude in the shade of its Web Mercator row.
+                    Assert.True(MercatorRowShare(console, 2, c => c.R < 150, -80, 80, -165, 165) > 0.85);
                 }
             }
         }
@@ -105,6 +134,7 @@ namespace ZalreLor.Tests
         [Fact]
         public void TheRegionalTilesAreDrawnOnceFetched()
         {
+            Bitmap[] held;
             using (var tiles = new TileServer())
             {
                 var console = new ZalreLorTopographicalVectorConsole();
@@ -113,11 +143,20 @@ namespace ZalreLor.Tests
                     // A home recentres the view at zoom 3.2, which asks for regional tiles once the
                     // view settles.
                     console.SetStationProfile("K1ABC", "FN42");
+                    HideOverlays(console);
 
                     Assert.True(Ui.PumpUntil(() => Share(console, c => c.G > 100 && c.G > c.R) > 0.5, 15000));
                     Assert.Contains(tiles.Requests, p => p.StartsWith("/imagery/tile/5/", StringComparison.Ordinal));
+                    // The regional tiles sit where their latitudes are: the view spans about 16° to
+                    // 69° and −127° to −15°.
+                    Assert.True(MercatorRowShare(console, 5, c => c.B < 78, 20, 65, -120, -25) > 0.85);
+                    held = ((System.Collections.Generic.IDictionary<string, Bitmap>)typeof(ZalreLorTopographicalVectorConsole)
+                        .GetField("_usgsTileMemory", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(console)).Values.ToArray();
                 }
             }
+            // Closing the map releases the tiles it held.
+            Assert.NotEmpty(held);
+            Assert.All(held, tile => Assert.ThrowsAny<Exception>(() => tile.Width));
         }
 
         [Fact]
@@ -144,12 +183,59 @@ namespace ZalreLor.Tests
             }
         }
 
+        /// <summary>Turns the gray line and the grid overlay off, so shots show the map beneath.</summary>
+        private static void HideOverlays(Control console)
+        {
+            Ui.Find<Button>(console, "GRAY-LINE DKT: ON").PerformClick();
+            Ui.Find<Button>(console, "GRID OVERLAY: ON").PerformClick();
+        }
+
+        private static Bitmap Shot(Control console)
+        {
+            var shot = new Bitmap(console.Width, console.Height);
+            console.DrawToBitmap(shot, new Rectangle(Point.Empty, console.Size));
+            return shot;
+        }
+
+        /// <summary>Where the console draws a point, through its own projection.</summary>
+        private static Point ScreenOf(ZalreLorTopographicalVectorConsole console, double lat, double lon)
+        {
+            const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+            Type type = typeof(ZalreLorTopographicalVectorConsole);
+            var bounds = (Rectangle)type.GetMethod("GetMapViewportBounds", Private).Invoke(console, null);
+            return Point.Round((PointF)type.GetMethod("LatLonToNormalizedPoint", Private).Invoke(console, new object[] { lat, lon, (RectangleF)bounds }));
+        }
+
+        /// <summary>
+        /// The share of whole-degree points in the window whose drawn shade tells the parity of the
+        /// Web Mercator tile row at zoom z that holds them; points near a row's edge are left out.
+        /// </summary>
+        private static double MercatorRowShare(ZalreLorTopographicalVectorConsole console, int z, Func<Color, bool> oddRow, double minLat, double maxLat, double minLon, double maxLon)
+        {
+            using (Bitmap shot = Shot(console))
+            {
+                int agreeing = 0, all = 0;
+                for (double lat = minLat; lat <= maxLat; lat++)
+                {
+                    double phi = lat * Math.PI / 180;
+                    double row = (1 - Math.Log(Math.Tan(phi) + 1 / Math.Cos(phi)) / Math.PI) / 2 * (1 << z);
+                    if (Math.Abs(row - Math.Round(row)) < 0.1) continue;
+                    for (double lon = minLon; lon <= maxLon; lon += 15)
+                    {
+                        Point p = ScreenOf(console, lat, lon);
+                        all++;
+                        if (oddRow(shot.GetPixel(p.X, p.Y)) == ((int)row % 2 == 1)) agreeing++;
+                    }
+                }
+                return agreeing / (double)all;
+            }
+        }
+
         /// <summary>The share of the map's pixels that the given test counts.</summary>
         private static double Share(Control console, Func<Color, bool> counts)
         {
-            using (var shot = new Bitmap(console.Width, console.Height))
+            using (Bitmap shot = Shot(console))
             {
-                console.DrawToBitmap(shot, new Rectangle(Point.Empty, console.Size));
                 int counted = 0, all = 0;
                 for (int x = 300; x < console.Width - 40; x += 16)
                 {

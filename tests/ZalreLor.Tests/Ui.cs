@@ -53,8 +53,9 @@ namespace ZalreLor.Tests
     }
 
     /// <summary>
-    /// A tile server on 127.0.0.1 for one test: topo tiles carry red, imagery tiles blue, and tiles
-    /// finer than the overview's zoom 2 also carry green. The tile settings point here while it runs.
+    /// A tile server on 127.0.0.1 for one test: topo tiles carry red, imagery tiles blue, at half
+    /// strength in odd rows, and tiles finer than the overview's zoom 2 also carry green. The tile
+    /// settings point here while it runs.
     /// </summary>
     internal sealed class TileServer : IDisposable
     {
@@ -84,7 +85,7 @@ namespace ZalreLor.Tests
             return "http://127.0.0.1:" + port + "/";
         }
 
-        public static Color ColourOf(bool topo, int z) => Color.FromArgb(topo ? 200 : 0, z > 2 ? 200 : 0, topo ? 0 : 200);
+        public static Color ColourOf(bool topo, int z, int row) => Color.FromArgb(topo ? 200 - row % 2 * 100 : 0, z > 2 ? 200 : 0, topo ? 0 : 200 - row % 2 * 100);
 
         private async Task Serve()
         {
@@ -100,7 +101,7 @@ namespace ZalreLor.Tests
                 using (var g = Graphics.FromImage(tile))
                 using (var body = new MemoryStream())
                 {
-                    g.Clear(ColourOf(parts[0] == "topo", int.Parse(parts[2])));
+                    g.Clear(ColourOf(parts[0] == "topo", int.Parse(parts[2]), int.Parse(parts[3])));
                     tile.Save(body, ImageFormat.Png);
                     context.Response.ContentType = "image/png";
                     context.Response.OutputStream.Write(body.ToArray(), 0, (int)body.Length);
