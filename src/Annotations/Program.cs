@@ -28,7 +28,7 @@ namespace Annotations {
             System.IO.Directory.CreateDirectory(db);
             Environment.SetEnvironmentVariable(StringTable.StringAt40(), db);
             try {
-                System.Windows.Forms.Application.Run(new Form1());
+                System.Windows.Forms.Application.Run(new MainWindow());
             }
             catch (Exception ex) {
                 ReportFatal(StringTable.StringAt41(), ex);

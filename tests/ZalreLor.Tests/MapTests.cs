@@ -260,7 +260,7 @@ namespace ZalreLor.Tests
             Settings.Default.StationGrid = "FN42";
             Settings.Default.AntennaProfile = "Bi-Directional Rotator Loop";
 
-            using (var form = new Form1())
+            using (var form = new MainWindow())
             {
                 ZalreLorTopographicalVectorConsole console = form.Controls.OfType<ZalreLorTopographicalVectorConsole>().Single();
                 Assert.Equal("K1ABC", console.OperatorProfile.CallSign);
@@ -281,7 +281,7 @@ namespace ZalreLor.Tests
         public void WithoutALeaseTheActivationDialogOpensAndCancelClosesTheWindow()
         {
             ActivationForm seen = null;
-            var form = new Form1();
+            var form = new MainWindow();
             using (var watcher = new Timer { Interval = 100 })
             {
                 watcher.Tick += (s, e) =>
