@@ -49,7 +49,7 @@ namespace ZalreLor
         // E0 is the controller/PC address, not the radio address.
         const byte ICOM_PC_CONTROLLER_ADDRESS = 0xE0;
         const byte ICOM_PREAMBLE = 0xFE;
-        const byte ICOM_CN = 0xFD;
+        const byte ICOM_END_OF_MESSAGE = 0xFD;
 
         byte detectedIcomRadioAddress; // 0 = not locked yet
         int yaesuFrequencyDigits; // 8 or 9; 0 = not learned yet from radio/model.
@@ -114,7 +114,7 @@ namespace ZalreLor
                 serialPort.Open();
                 EmitLinkState(CatLinkStatus.Online, port, baud);
 
-                if (IsProbablyIcomCatEngine())
+                if (IsIcomCat())
                 {
                     // The address is chosen before txLock is taken. The whole sync-and-poll
                     // sequence then holds the lock, so no other writer can split it.
@@ -152,7 +152,7 @@ namespace ZalreLor
         {
             try
             {
-                ResetIcomHarmonicDetectionUnlocked();
+                ResetLinkWatch();
                 if (radioPollTimer != null) radioPollTimer.Stop();
                 if (serialPort != null && serialPort.IsOpen) serialPort.Close();
                 EmitLinkState(CatLinkStatus.Disconnected, StringTable.StringAt52(), 0);
@@ -307,7 +307,7 @@ namespace ZalreLor
                 rxBuffer.Clear();
             }
 
-            if (IsProbablyIcomCatEngine())
+            if (IsIcomCat())
             {
                 // The writes run on a pool thread because they sleep between frames. txLock keeps
                 // the frequency, mode and read-back sequence in order against polls.
@@ -395,7 +395,7 @@ namespace ZalreLor
             if (string.IsNullOrEmpty(command))
                 return;
 
-            if (IsProbablyIcomCatEngine())
+            if (IsIcomCat())
             {
                 byte? code = IcomModeCode(mode);
                 if (!code.HasValue)
@@ -551,7 +551,7 @@ namespace ZalreLor
             {
                 if (serialPort == null || !serialPort.IsOpen)
                 {
-                    ResetIcomHarmonicDetectionUnlocked();
+                    ResetLinkWatch();
                     return;
                 }
 
@@ -570,7 +570,7 @@ namespace ZalreLor
 
                 lock (txLock)
                 {
-                    if (IsProbablyIcomCatEngine())
+                    if (IsIcomCat())
                     {
                         byte addr = EnsureIcomRadioAddressUnsafe();
                         RequestIcomFrequencyUnsafe(addr);
@@ -634,7 +634,7 @@ namespace ZalreLor
             return false;
         }
 
-        bool IsProbablyIcomCatEngine()
+        bool IsIcomCat()
         {
             if (ProtocolFamily().IndexOf(StringTable.StringAt148(), StringComparison.OrdinalIgnoreCase) >= 0)
                 return true;
@@ -688,12 +688,12 @@ namespace ZalreLor
 
         void RequestIcomFrequencyUnsafe(byte radioAddr)
         {
-            WriteBinaryUnsafe(new byte[] { ICOM_PREAMBLE, ICOM_PREAMBLE, radioAddr, ICOM_PC_CONTROLLER_ADDRESS, 0x03, ICOM_CN });
+            WriteBinaryUnsafe(new byte[] { ICOM_PREAMBLE, ICOM_PREAMBLE, radioAddr, ICOM_PC_CONTROLLER_ADDRESS, 0x03, ICOM_END_OF_MESSAGE });
         }
 
         void RequestIcomModeUnsafe(byte radioAddr)
         {
-            WriteBinaryUnsafe(new byte[] { ICOM_PREAMBLE, ICOM_PREAMBLE, radioAddr, ICOM_PC_CONTROLLER_ADDRESS, 0x04, ICOM_CN });
+            WriteBinaryUnsafe(new byte[] { ICOM_PREAMBLE, ICOM_PREAMBLE, radioAddr, ICOM_PC_CONTROLLER_ADDRESS, 0x04, ICOM_END_OF_MESSAGE });
         }
 
         static byte[] IcomFrequencyFrame(byte radioAddr, long hz)
@@ -718,13 +718,13 @@ namespace ZalreLor
                 int units = pair % 10;
                 frame[5 + i] = (byte)((tens << 4) | units);
             }
-            frame[10] = ICOM_CN;
+            frame[10] = ICOM_END_OF_MESSAGE;
             return frame;
         }
 
         static byte[] IcomModeFrame(byte radioAddr, byte modeCode)
         {
-            return new byte[] { ICOM_PREAMBLE, ICOM_PREAMBLE, radioAddr, ICOM_PC_CONTROLLER_ADDRESS, 0x06, modeCode, ICOM_CN };
+            return new byte[] { ICOM_PREAMBLE, ICOM_PREAMBLE, radioAddr, ICOM_PC_CONTROLLER_ADDRESS, 0x06, modeCode, ICOM_END_OF_MESSAGE };
         }
 
         static long ParseIcomBcdFrequency(byte[] frame, int offset)
@@ -775,7 +775,7 @@ namespace ZalreLor
             }
         }
 
-        void ResetIcomHarmonicDetectionUnlocked()
+        void ResetLinkWatch()
         {
             try
             {
@@ -894,7 +894,7 @@ namespace ZalreLor
                 if (serialPort == null || !serialPort.IsOpen)
                     return;
 
-                if (IsProbablyIcomCatEngine())
+                if (IsIcomCat())
                 {
                     byte[] data;
                     // Reads take txLock so they do not interleave with DiscardInBuffer or writes
@@ -1008,7 +1008,7 @@ namespace ZalreLor
             int end = -1;
             for (int i = icomRxBuffer.Count - 1; i >= 0; i--)
             {
-                if (icomRxBuffer[i] == ICOM_CN)
+                if (icomRxBuffer[i] == ICOM_END_OF_MESSAGE)
                 {
                     end = i;
                     break;
@@ -1057,7 +1057,7 @@ namespace ZalreLor
             // frame stays buffered for the next read.
             for (int i = 4; i < icomRxBuffer.Count; i++)
             {
-                if (icomRxBuffer[i] == ICOM_CN)
+                if (icomRxBuffer[i] == ICOM_END_OF_MESSAGE)
                 {
                     end = i;
                     break;
@@ -1075,7 +1075,7 @@ namespace ZalreLor
         {
             if (frame == null || frame.Length < 6)
                 return;
-            if (frame[0] != ICOM_PREAMBLE || frame[1] != ICOM_PREAMBLE || frame[frame.Length - 1] != ICOM_CN)
+            if (frame[0] != ICOM_PREAMBLE || frame[1] != ICOM_PREAMBLE || frame[frame.Length - 1] != ICOM_END_OF_MESSAGE)
                 return;
 
             byte to = frame[2];
