@@ -36,7 +36,7 @@ namespace ZalreLor
 
     public static class ZalreLorManualDocumentation
     {
-        public static string GetUpdatedManualTextV240() => StringTable.StringAt2884();
+        public static string GetManualText() => StringTable.StringAt2884();
     }
 
     public class LiveSpectrumSpot

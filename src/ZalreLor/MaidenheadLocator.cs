@@ -71,6 +71,6 @@ namespace ZalreLor
     public static class AntennaBeamConfig
     {
         /// <summary>The default antenna profile: the first entry of the map's antenna list.</summary>
-        public const string DefaultNominalAzimuth = "Directional / Hexbeam";
+        public const string DefaultAntennaProfile = "Directional / Hexbeam";
     }
 }

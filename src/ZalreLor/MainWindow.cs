@@ -37,7 +37,7 @@ namespace ZalreLor
             ForeColor = AppThemeManager.Current.TextColor;
 
             var manualItem = new ToolStripMenuItem("&Manual");
-            manualItem.Click += (s, e) => MessageBox.Show(this, ZalreLorManualDocumentation.GetUpdatedManualTextV240(), "Manual");
+            manualItem.Click += (s, e) => MessageBox.Show(this, ZalreLorManualDocumentation.GetManualText(), "Manual");
             var helpMenu = new ToolStripMenuItem("&Help");
             helpMenu.DropDownItems.Add(manualItem);
             var menu = new MenuStrip { Renderer = new GoldMenuRenderer() };

@@ -582,7 +582,7 @@ namespace ZalreLor
 
         public double Longitude { get; set; }
 
-        public string AntennaProfile { get; set; } = AntennaBeamConfig.DefaultNominalAzimuth;
+        public string AntennaProfile { get; set; } = AntennaBeamConfig.DefaultAntennaProfile;
 
         public double BeamwidthDegrees { get; set; } = 28;
 
